@@ -27,6 +27,7 @@ namespace com.bratanix
             bw = new BackgroundWorker();
             bw.WorkerSupportsCancellation = true;
             bw.DoWork += new DoWorkEventHandler(bw_DoWork);
+            finished = false;
             bw.RunWorkerAsync();
         }
 
@@ -47,6 +48,7 @@ namespace com.bratanix
                 Process p = new Process();
                 p.StartInfo = helper.processinfo;
                 p.Start();
+                p.Dispose();
             }
             catch (Exception e)
             {
@@ -69,12 +71,12 @@ namespace com.bratanix
                 {
                     // Splitting into at most three parts keeps any '|' inside the arguments;
                     // "5|cmd|a|b" yields arguments "a|b". Lines with fewer than two parts or a
-                    // non-numeric first field are skipped.
+                    // non-numeric, negative or too large first field are skipped.
                     string[] ar = s.Split(delim,3);
                     if (ar.Length >= 2)
                     {
                         int mins;
-                        if (int.TryParse(ar[0], out mins))
+                        if (int.TryParse(ar[0], out mins) && mins >= 0 && mins <= int.MaxValue / 60000)
                         {
                             var taskinfo = new HelperObject
                             {
@@ -86,7 +88,7 @@ namespace com.bratanix
                             ProcessStartInfo processInfo = new ProcessStartInfo();
                             processInfo.FileName = taskinfo.command;
                             processInfo.Arguments = taskinfo.arguments;
-                            processInfo.UseShellExecute = true;
+                            processInfo.UseShellExecute = false;
                             processInfo.CreateNoWindow = true;
                             processInfo.RedirectStandardError = processInfo.RedirectStandardInput = processInfo.RedirectStandardOutput = false;
                             taskinfo.processinfo = processInfo;
@@ -138,8 +140,8 @@ namespace com.bratanix
 
                 bw.CancelAsync();
             }
-            // Blocks the caller until the worker has disposed all timers; if the worker never
-            // started, finished stays true and this returns at once.
+            // Blocks the caller until the worker has disposed all timers; if Start was never
+            // called, finished stays true and this returns at once.
             while (!finished)
             {
                 Thread.Sleep(500);
