@@ -61,13 +61,13 @@ namespace com.bratanix
             // Stop polls this flag, so it must be cleared before setup and set only after every
             // timer is disposed.
             finished = false;
-            StreamReader p = null;
+            StreamReader reader = null;
             List<HelperObject> list = new List<HelperObject>();
             try
             {
-                p = new StreamReader(File.Open(Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "ZaltalinSched.txt"), FileMode.Open, FileAccess.Read, FileShare.Read));
+                reader = new StreamReader(File.Open(Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "ZaltalinSched.txt"), FileMode.Open, FileAccess.Read, FileShare.Read));
                 string s;
-                while ((s = p.ReadLine()) != null)
+                while ((s = reader.ReadLine()) != null)
                 {
                     // Splitting into at most three parts keeps any '|' inside the arguments;
                     // "5|cmd|a|b" yields arguments "a|b". Lines with fewer than two parts or a
@@ -106,9 +106,9 @@ namespace com.bratanix
             }
             finally
             {
-                if (p != null)
+                if (reader != null)
                 {
-                    p.Close();
+                    reader.Close();
                 }
             }
             
